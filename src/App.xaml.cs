@@ -1,0 +1,183 @@
+using System.Threading;
+using System.Windows;
+
+namespace PvSolveSetup;
+
+/// <summary>
+/// Entry point of PV Solve setup. With no command-line switches the installer shows the interface,
+/// /S runs it without any UI, and /? shows a short help dialog. Silent runs write their outcome
+/// to the setup log.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>
+    /// The Global\ prefix shares the lock across user sessions, so a setup running in another
+    /// session also blocks this one.
+    /// </summary>
+    private const string MutexName = @"Global\PVSolveSetup";
+    private const string SetupTitle = "PV Solve setup";
+
+    /// <summary>
+    /// Standard Windows Installer codes: 1639 invalid command line, 1618 another install in
+    /// progress, 1603 fatal error.
+    /// </summary>
+    private const int InvalidArguments = 1639;
+    private const int FilesInUse = 1618;
+    private const int GeneralFailure = 1603;
+
+    private const string HelpText =
+        "PV Solve setup\n\n" +
+        "  (no switches)     Interactive installation for the current user.\n" +
+        "  /S                Silent: no window. Requires /ACCEPTEULA to install.\n" +
+        "  /ACCEPTEULA       Accept the end-user license agreement.\n" +
+        "  /ALLUSERS         Install for all users in\n" +
+        "                    %ProgramFiles%\\Autodesk\\ApplicationPlugins (requires administrator).\n" +
+        "  /UNINSTALL        Remove PV Solve (combine with /ALLUSERS for the machine-wide copy).\n" +
+        "  /SKIPHOSTCHECK    Install even if no supported Civil 3D / AutoCAD is found yet.\n" +
+        "  /LOG=<path>       Write the setup log to <path>.\n" +
+        "  /?                Show this help.\n\n" +
+        "Exit codes: 0 success, 740 administrator rights required, 1603 failure,\n" +
+        "1618 Civil 3D / AutoCAD is using the files or another setup is running (retry later),\n" +
+        "1638 an IT-managed (all-users) installation already exists, 1639 invalid command line.";
+
+    private Mutex? _singleInstance;
+    private bool _ownsMutex;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        var options = InstallOptions.Parse(e.Args);
+
+        // Parse errors are checked before /?, so "/? /bogus" exits 1639; silent runs log instead
+        // of showing a dialog.
+        if (options.ParseError is not null)
+        {
+            if (options.Silent)
+            {
+                SetupLog.Create(options).Write($"ERROR ({InvalidArguments}): {options.ParseError}");
+            }
+            else
+            {
+                MessageBox.Show(
+                    options.ParseError + "\n\n" + HelpText,
+                    SetupTitle,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
+
+            Shutdown(InvalidArguments);
+            return;
+        }
+
+        // With /S, /? shows nothing and still exits 0.
+        if (options.ShowHelp)
+        {
+            if (!options.Silent)
+            {
+                MessageBox.Show(
+                    HelpText,
+                    SetupTitle,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+
+            Shutdown(0);
+            return;
+        }
+
+        // The lock is taken only after parsing and help, so those paths never report 1618.
+        _singleInstance = new Mutex(false, MutexName);
+        try
+        {
+            // A zero timeout returns false at once instead of waiting for the other setup.
+            _ownsMutex = _singleInstance.WaitOne(0);
+        }
+        catch (AbandonedMutexException)
+        {
+            // A previous installer process was killed without releasing the lock.
+            _ownsMutex = true;
+        }
+
+        if (!_ownsMutex)
+        {
+            const string message = "Another PV Solve setup is already running. " +
+                                   "Try again when it has finished.";
+
+            if (options.Silent)
+            {
+                SetupLog.Create(options).Write($"ERROR ({FilesInUse}): {message}");
+            }
+            else
+            {
+                MessageBox.Show(
+                    message,
+                    SetupTitle,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+
+            Shutdown(FilesInUse);
+            return;
+        }
+
+        if (options.Silent)
+        {
+            Shutdown(RunSilent(options));
+            return;
+        }
+
+        // Closing the setup window ends the process and runs OnExit.
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        var window = new SetupWindow(options);
+        MainWindow = window;
+        window.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // ReleaseMutex throws unless the calling thread owns the mutex.
+        if (_ownsMutex)
+        {
+            _singleInstance!.ReleaseMutex();
+        }
+
+        _singleInstance?.Dispose();
+        base.OnExit(e);
+    }
+
+    /// <summary>Runs a silent installation or removal and writes the outcome; returns the process exit code.</summary>
+    private static int RunSilent(InstallOptions options)
+    {
+        // The log is created outside the try so the catch can still write to it.
+        var log = SetupLog.Create(options);
+
+        try
+        {
+            var installer = new InstallerCore(options.Scope, log.Write);
+
+            // Removal does not require /ACCEPTEULA.
+            if (options.Uninstall)
+            {
+                return installer.Uninstall().ExitCode;
+            }
+
+            if (!options.AcceptEula)
+            {
+                log.Write(
+                    $"ERROR ({InvalidArguments}): Silent installation requires /ACCEPTEULA " +
+                    "(acceptance of the PV Solve end-user license agreement).");
+                return InvalidArguments;
+            }
+
+            log.Write("EULA accepted via /ACCEPTEULA.");
+            return installer.Install(options.SkipHostCheck).ExitCode;
+        }
+        catch (Exception ex)
+        {
+            // Exception.ToString includes the stack trace and inner exceptions.
+            log.Write($"ERROR ({GeneralFailure}): Unexpected error: {ex}");
+            return GeneralFailure;
+        }
+    }
+}
