@@ -16,3 +16,43 @@ internal sealed class TempFolder : IDisposable
 
     public void Dispose() => Directory.Delete(Path, recursive: true);
 }
+
+/// <summary>
+/// A temporary machine: ApplicationData (XDG_CONFIG_HOME) and the working folder, under which
+/// ProgramFiles ("" off Windows) resolves, point into a temporary folder.
+/// </summary>
+internal sealed class Sandbox : IDisposable
+{
+    private readonly TempFolder _temp = new();
+    private readonly string? _previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly string _previousDirectory = Environment.CurrentDirectory;
+
+    public Sandbox()
+    {
+        Directory.CreateDirectory(AppData);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        Environment.CurrentDirectory = _temp.Path;
+    }
+
+    public string Root => _temp.Path;
+    public string AppData => System.IO.Path.Combine(Root, "AppData");
+    public string LogPath => System.IO.Path.Combine(Root, "setup.log");
+    public string Log => File.Exists(LogPath) ? File.ReadAllText(LogPath) : "";
+    public List<int> Progress { get; } = new();
+
+    /// <summary>Joins the parts as App.RunSilent does, once the command line is accepted.</summary>
+    public InstallResult Run(params string[] args)
+    {
+        var options = InstallOptions.Parse([.. args, "/LOG=" + LogPath]);
+        var log = SetupLog.Create(options);
+        var installer = new InstallerCore(options.Scope, log.Write, Progress.Add);
+        return options.Uninstall ? installer.Uninstall() : installer.Install(options.SkipHostCheck);
+    }
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = _previousDirectory;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousConfigHome);
+        _temp.Dispose();
+    }
+}
