@@ -1,3 +1,5 @@
+using Microsoft.Win32;
+
 namespace PvSolveSetup.Tests;
 
 /// <summary>
@@ -19,7 +21,8 @@ internal sealed class TempFolder : IDisposable
 
 /// <summary>
 /// A temporary machine: ApplicationData (XDG_CONFIG_HOME) and the working folder, under which
-/// ProgramFiles ("" off Windows) resolves, point into a temporary folder.
+/// ProgramFiles ("" off Windows) resolves, point into a temporary folder; the registry stand-in
+/// starts empty.
 /// </summary>
 internal sealed class Sandbox : IDisposable
 {
@@ -32,7 +35,10 @@ internal sealed class Sandbox : IDisposable
         Directory.CreateDirectory(AppData);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
         Environment.CurrentDirectory = _temp.Path;
+        Registry.DeleteSubKeyTree("SOFTWARE", throwOnMissingSubKey: false);
     }
+
+    public static RegistryKey Registry => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
     public string Root => _temp.Path;
     public string AppData => System.IO.Path.Combine(Root, "AppData");
@@ -47,6 +53,23 @@ internal sealed class Sandbox : IDisposable
         var log = SetupLog.Create(options);
         var installer = new InstallerCore(options.Scope, log.Write, Progress.Add);
         return options.Uninstall ? installer.Uninstall() : installer.Install(options.SkipHostCheck);
+    }
+
+    /// <summary>Registers a host as its installer would, with a folder holding the given files.</summary>
+    public string AddHost(string release, string hostKey, string productName, params string[] files)
+    {
+        var location = System.IO.Path.Combine(Root, "Hosts", release, hostKey);
+        foreach (var file in files)
+        {
+            var path = System.IO.Path.Combine(location, file);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, "");
+        }
+
+        using var key = Registry.CreateSubKey($@"SOFTWARE\Autodesk\AutoCAD\{release}\{hostKey}");
+        key.SetValue("ProductName", productName);
+        key.SetValue("AcadLocation", location);
+        return location;
     }
 
     public void Dispose()
