@@ -41,8 +41,8 @@ internal sealed class Sandbox : IDisposable
     public static RegistryKey Registry => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
     public string Root => _temp.Path;
-    public string AppData => System.IO.Path.Combine(Root, "AppData");
-    public string LogPath => System.IO.Path.Combine(Root, "setup.log");
+    public string AppData => Path.Combine(Root, "AppData");
+    public string LogPath => Path.Combine(Root, "setup.log");
     public string Log => File.Exists(LogPath) ? File.ReadAllText(LogPath) : "";
     public List<int> Progress { get; } = new();
 
@@ -58,11 +58,11 @@ internal sealed class Sandbox : IDisposable
     /// <summary>Registers a host as its installer would, with a folder holding the given files.</summary>
     public string AddHost(string release, string hostKey, string productName, params string[] files)
     {
-        var location = System.IO.Path.Combine(Root, "Hosts", release, hostKey);
+        var location = Path.Combine(Root, "Hosts", release, hostKey);
         foreach (var file in files)
         {
-            var path = System.IO.Path.Combine(location, file);
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+            var path = Path.Combine(location, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, "");
         }
 

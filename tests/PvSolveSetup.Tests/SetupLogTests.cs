@@ -6,32 +6,24 @@ public class SetupLogTests
     [Fact]
     public void RelativeLogPathIsMadeAbsoluteAndAppends()
     {
-        using var temp = new TempFolder();
-        var previous = Environment.CurrentDirectory;
-        Environment.CurrentDirectory = temp.Path;
-        try
-        {
-            var log = SetupLog.Create(InstallOptions.Parse(new[] { "/LOG=logs/setup.log" }));
-            log.Write("first");
-            SetupLog.Create(InstallOptions.Parse(new[] { "/LOG=logs/setup.log" })).Write("second");
+        using var machine = new Sandbox();
 
-            Assert.Equal(System.IO.Path.Combine(temp.Path, "logs", "setup.log"), log.FilePath);
-            var lines = File.ReadAllLines(log.FilePath);
-            Assert.Equal(2, lines.Length);
-            Assert.EndsWith(" first", lines[0]);
-            Assert.EndsWith(" second", lines[1]);
-        }
-        finally
-        {
-            Environment.CurrentDirectory = previous;
-        }
+        var log = SetupLog.Create(InstallOptions.Parse(new[] { "/LOG=logs/setup.log" }));
+        log.Write("first");
+        SetupLog.Create(InstallOptions.Parse(new[] { "/LOG=logs/setup.log" })).Write("second");
+
+        Assert.Equal(Path.Combine(machine.Root, "logs", "setup.log"), log.FilePath);
+        var lines = File.ReadAllLines(log.FilePath);
+        Assert.Equal(2, lines.Length);
+        Assert.EndsWith(" first", lines[0]);
+        Assert.EndsWith(" second", lines[1]);
     }
 
     [Fact]
     public void LogPastOneMebibyteMovesToOldBeforeTheNextLine()
     {
         using var temp = new TempFolder();
-        var path = System.IO.Path.Combine(temp.Path, "setup.log");
+        var path = Path.Combine(temp.Path, "setup.log");
         File.WriteAllText(path, new string('x', 1024 * 1024 + 1));
 
         SetupLog.Create(InstallOptions.Parse(new[] { "/LOG", path })).Write("fresh");
@@ -48,9 +40,9 @@ public class SetupLogTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp.Path);
         try
         {
-            Assert.Equal(System.IO.Path.Combine(temp.Path, "PVSolve", "Logs", "Setup_Civil.log"),
+            Assert.Equal(Path.Combine(temp.Path, "PVSolve", "Logs", "Setup_Civil.log"),
                 SetupLog.Create(InstallOptions.Parse(new string[0])).FilePath);
-            Assert.Equal(System.IO.Path.Combine(
+            Assert.Equal(Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PVSolve", "Logs", "Setup_Civil.log"),
                 SetupLog.Create(InstallOptions.Parse(new[] { "/ALLUSERS" })).FilePath);
         }
