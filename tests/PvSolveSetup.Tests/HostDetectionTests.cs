@@ -38,7 +38,7 @@ public class HostDetectionTests
     }
 
     [Fact]
-    public void InstallNeedsRelease26OrLaterUnlessTheCheckIsSkipped()
+    public void InstallWithTheHostCheckNeedsRelease26OrLater()
     {
         using var machine = new Sandbox();
         machine.AddHost("R25.0", "ACAD-1", "Autodesk Civil 3D 2026", "acad.exe", "C3D/AeccDbMgd.dll");

@@ -25,7 +25,8 @@ public class InstallTests
         using var machine = new Sandbox();
         machine.Run("/S", "/ACCEPTEULA", "/SKIPHOSTCHECK");
         File.WriteAllText(Path.Combine(UserBundleDir, "only-in-old-copy.txt"), "");
-        foreach (var suffix in new[] { ".installing", ".old", ".removing" })
+        var leftoverSuffixes = new[] { ".installing", ".old", ".removing" };
+        foreach (var suffix in leftoverSuffixes)
             Directory.CreateDirectory(UserBundleDir + suffix);
 
         var result = machine.Run("/S", "/ACCEPTEULA", "/SKIPHOSTCHECK");
@@ -33,7 +34,7 @@ public class InstallTests
         Assert.Equal(0, result.ExitCode);
         Assert.False(File.Exists(Path.Combine(UserBundleDir, "only-in-old-copy.txt")));
         Assert.True(File.Exists(Path.Combine(UserBundleDir, "PackageContents.xml")));
-        foreach (var suffix in new[] { ".installing", ".old", ".removing" })
+        foreach (var suffix in leftoverSuffixes)
         {
             Assert.False(Directory.Exists(UserBundleDir + suffix));
             Assert.Contains("Removed leftover folder " + UserBundleDir + suffix, machine.Log);
