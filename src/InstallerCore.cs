@@ -207,8 +207,8 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 			return Ok("PV Solve is not installed in " + TargetDir + ". Nothing to remove.");
 		}
 
-		// rename first so ApplicationPlugins stops loading the bundle (including a
-		// manifest-only partial), then delete the renamed folder
+		// rename first so a bundle in use stays whole under its name, then delete the renamed
+		// folder; a failed delete disables what is left
 		var removing = TargetDir + RemovingSuffix;
 		if (!TryMoveBundleDirectory(TargetDir, removing, out var moveError))
 			return Fail(1618, $"PV Solve is in use ({moveError}). " +
@@ -503,6 +503,8 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
+			// What is left still loads while it holds the manifest, so the manifest is renamed.
+			TryDisableBundle(dir, out _);
 			return false;
 		}
 	}

@@ -42,6 +42,35 @@ public class InstallTests
     }
 
     [Fact]
+    public void ReinstallDisablesWhatItCannotDeleteOfTheOldCopy()
+    {
+        using var machine = new Sandbox();
+        machine.Run("/S", "/ACCEPTEULA", "/SKIPHOSTCHECK");
+        // A file in use cannot be deleted on Windows; here a read-only file made immutable, whose
+        // attributes cannot be reset either, stands in for it.
+        var inUse = Path.Combine(UserBundleDir, "in-use.dll");
+        File.WriteAllText(inUse, "");
+        File.SetAttributes(inUse, FileAttributes.ReadOnly);
+        Chattr("+i", inUse);
+        try
+        {
+            var result = machine.Run("/S", "/ACCEPTEULA", "/SKIPHOSTCHECK");
+
+            Assert.Equal(0, result.ExitCode);
+            Assert.True(File.Exists(Path.Combine(UserBundleDir, "PackageContents.xml")));
+            Assert.True(File.Exists(Path.Combine(UserBundleDir + ".old", "in-use.dll")));
+            Assert.False(File.Exists(Path.Combine(UserBundleDir + ".old", "PackageContents.xml")));
+        }
+        finally
+        {
+            Chattr("-i", Path.Combine(UserBundleDir + ".old", "in-use.dll"));
+        }
+    }
+
+    private static void Chattr(string change, string path)
+        => System.Diagnostics.Process.Start("chattr", [change, path]).WaitForExit();
+
+    [Fact]
     public void UninstallRemovesTheCopyAndSucceedsWhenNothingIsLeft()
     {
         using var machine = new Sandbox();
