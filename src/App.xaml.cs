@@ -17,14 +17,6 @@ public partial class App : Application
     private const string MutexName = @"Global\PVSolveSetup";
     private const string SetupTitle = "PV Solve setup";
 
-    /// <summary>
-    /// Standard Windows Installer codes: 1639 invalid command line, 1618 another install in
-    /// progress, 1603 fatal error.
-    /// </summary>
-    private const int InvalidArguments = 1639;
-    private const int FilesInUse = 1618;
-    private const int GeneralFailure = 1603;
-
     private const string HelpText =
         "PV Solve setup\n\n" +
         "  (no switches)     Interactive installation for the current user.\n" +
@@ -55,7 +47,7 @@ public partial class App : Application
         {
             if (options.Silent)
             {
-                SetupLog.Create(options).Write($"ERROR ({InvalidArguments}): {options.ParseError}");
+                SetupLog.Create(options).Write($"ERROR ({ExitCodes.InvalidCommandLine}): {options.ParseError}");
             }
             else
             {
@@ -66,7 +58,7 @@ public partial class App : Application
                     MessageBoxImage.Error);
             }
 
-            Shutdown(InvalidArguments);
+            Shutdown(ExitCodes.InvalidCommandLine);
             return;
         }
 
@@ -82,7 +74,7 @@ public partial class App : Application
                     MessageBoxImage.Information);
             }
 
-            Shutdown(0);
+            Shutdown(ExitCodes.Success);
             return;
         }
 
@@ -106,7 +98,7 @@ public partial class App : Application
 
             if (options.Silent)
             {
-                SetupLog.Create(options).Write($"ERROR ({FilesInUse}): {message}");
+                SetupLog.Create(options).Write($"ERROR ({ExitCodes.Busy}): {message}");
             }
             else
             {
@@ -117,7 +109,7 @@ public partial class App : Application
                     MessageBoxImage.Warning);
             }
 
-            Shutdown(FilesInUse);
+            Shutdown(ExitCodes.Busy);
             return;
         }
 
@@ -165,9 +157,9 @@ public partial class App : Application
             if (!options.AcceptEula)
             {
                 log.Write(
-                    $"ERROR ({InvalidArguments}): Silent installation requires /ACCEPTEULA " +
+                    $"ERROR ({ExitCodes.InvalidCommandLine}): Silent installation requires /ACCEPTEULA " +
                     "(acceptance of the PV Solve end-user license agreement).");
-                return InvalidArguments;
+                return ExitCodes.InvalidCommandLine;
             }
 
             log.Write("EULA accepted via /ACCEPTEULA.");
@@ -176,8 +168,8 @@ public partial class App : Application
         catch (Exception ex)
         {
             // Exception.ToString includes the stack trace and inner exceptions.
-            log.Write($"ERROR ({GeneralFailure}): Unexpected error: {ex}");
-            return GeneralFailure;
+            log.Write($"ERROR ({ExitCodes.Failure}): Unexpected error: {ex}");
+            return ExitCodes.Failure;
         }
     }
 }

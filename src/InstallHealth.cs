@@ -13,5 +13,5 @@ internal sealed record InstallResult(int ExitCode, string Message)
     /// <summary>
     /// Only exit code 0 counts as success, whatever the message says.
     /// </summary>
-    public bool Succeeded => ExitCode == 0;
+    public bool Succeeded => ExitCode == ExitCodes.Success;
 }

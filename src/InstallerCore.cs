@@ -79,11 +79,11 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 
 		// 740 when not elevated; a per-user install needs no elevation.
 		if (Scope == InstallScope.AllUsers && !IsElevated())
-			return Fail(740, "Installing for all users requires administrator rights.");
+			return Fail(ExitCodes.ElevationRequired, "Installing for all users requires administrator rights.");
 
 		// Returns 1638 instead of creating a per-user copy that the machine copy supersedes.
 		if (Scope == InstallScope.CurrentUser && MachineCopyExists)
-			return Fail(1638, $"PV Solve is already installed for all users on this computer ({MachineBundleDir}), " +
+			return Fail(ExitCodes.ManagedCopyExists, $"PV Solve is already installed for all users on this computer ({MachineBundleDir}), " +
 				"usually by your IT department. A separate per-user installation is not needed.");
 
 		if (!skipHostCheck)
@@ -94,7 +94,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 			// Support is decided by the parsed release key (26.0 or later); MinSupportedYear only
 			// appears in the message.
 			if (!hosts.Any(h => h.Release >= MinSupportedRelease))
-				return Fail(1603, $"No supported {HostDisplayName} installation found. " +
+				return Fail(ExitCodes.Failure, $"No supported {HostDisplayName} installation found. " +
 					$"PV Solve requires {HostDisplayName} {MinSupportedYear} or later. " +
 					"Use /SKIPHOSTCHECK to install anyway.");
 		}
@@ -102,7 +102,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 
 		using var payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("PVSolve.bundle.zip");
 		if (payload is null)
-			return Fail(1603, "Embedded bundle not found. The installer was not built correctly.");
+			return Fail(ExitCodes.Failure, "Embedded bundle not found. The installer was not built correctly.");
 
 		// Leftover ".installing", ".old" or ".removing" folders from an interrupted run are
 		// removed first; an existing ".old" or ".removing" folder would make the renames below
@@ -144,7 +144,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
 		{
 			TryDeleteDirectory(staging);
-			return Fail(1603, "Installation failed: " + ex.Message);
+			return Fail(ExitCodes.Failure, "Installation failed: " + ex.Message);
 		}
 
 		// staging folder is fully populated; swap it into place
@@ -156,7 +156,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 		{
 			// old bundle is in use; remove only the staging copy, the current bundle stays untouched
 			TryDeleteDirectory(staging);
-			return Fail(1618, $"The previous PV Solve installation is in use ({bundleMoveError}). " +
+			return Fail(ExitCodes.Busy, $"The previous PV Solve installation is in use ({bundleMoveError}). " +
 				$"Close {HostDisplayName} and any File Explorer window showing {TargetDir}, then try again.");
 		}
 
@@ -166,7 +166,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 			// failure leaves it in ".old" for the next run's cleanup.
 			if (replacePrevious) TryMoveDirectory(oldDir, TargetDir, out _);
 			TryDeleteDirectory(staging);
-			return Fail(1603, "Installation failed: " + moveError);
+			return Fail(ExitCodes.Failure, "Installation failed: " + moveError);
 		}
 
 		_progress(85);
@@ -195,7 +195,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 		_log($"PV Solve {DisplayVersion} uninstall ({Flavor}), scope={Scope}, user={Environment.UserDomainName}\\{Environment.UserName}");
 
 		if (Scope == InstallScope.AllUsers && !IsElevated())
-			return Fail(740, "Removing the all-users installation requires administrator rights.");
+			return Fail(ExitCodes.ElevationRequired, "Removing the all-users installation requires administrator rights.");
 
 		CleanUpLeftovers(TargetDir);
 
@@ -211,7 +211,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 		// folder; a failed delete disables what is left
 		var removing = TargetDir + RemovingSuffix;
 		if (!TryMoveBundleDirectory(TargetDir, removing, out var moveError))
-			return Fail(1618, $"PV Solve is in use ({moveError}). " +
+			return Fail(ExitCodes.Busy, $"PV Solve is in use ({moveError}). " +
 				$"Close {HostDisplayName} and any File Explorer window showing {TargetDir}, then try again.");
 
 		if (!TryDeleteDirectory(removing))
@@ -512,7 +512,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 	private InstallResult Ok(string message)
 	{
 		_log(message);
-		return new InstallResult(0, message);
+		return new InstallResult(ExitCodes.Success, message);
 	}
 
 	/// <summary>
