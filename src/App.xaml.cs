@@ -17,21 +17,6 @@ public partial class App : Application
     private const string MutexName = @"Global\PVSolveSetup";
     private const string SetupTitle = "PV Solve setup";
 
-    private const string HelpText =
-        "PV Solve setup\n\n" +
-        "  (no switches)     Interactive installation for the current user.\n" +
-        "  /S                Silent: no window. Requires /ACCEPTEULA to install.\n" +
-        "  /ACCEPTEULA       Accept the end-user license agreement.\n" +
-        "  /ALLUSERS         Install for all users in\n" +
-        "                    %ProgramFiles%\\Autodesk\\ApplicationPlugins (requires administrator).\n" +
-        "  /UNINSTALL        Remove PV Solve (combine with /ALLUSERS for the machine-wide copy).\n" +
-        "  /SKIPHOSTCHECK    Install even if no supported Civil 3D / AutoCAD is found yet.\n" +
-        "  /LOG=<path>       Write the setup log to <path>.\n" +
-        "  /?                Show this help.\n\n" +
-        "Exit codes: 0 success, 740 administrator rights required, 1603 failure,\n" +
-        "1618 Civil 3D / AutoCAD is using the files or another setup is running (retry later),\n" +
-        "1638 an IT-managed (all-users) installation already exists, 1639 invalid command line.";
-
     private Mutex? _singleInstance;
     private bool _ownsMutex;
 
@@ -52,7 +37,7 @@ public partial class App : Application
             else
             {
                 MessageBox.Show(
-                    options.ParseError + "\n\n" + HelpText,
+                    options.ParseError + "\n\n" + InstallOptions.Usage,
                     SetupTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
@@ -68,7 +53,7 @@ public partial class App : Application
             if (!options.Silent)
             {
                 MessageBox.Show(
-                    HelpText,
+                    InstallOptions.Usage,
                     SetupTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
