@@ -99,7 +99,7 @@ namespace PvSolveSetup
 
                     string reason =
                         "No supported " + host + " installation found.\n" +
-                        "PV Solve requires " + host + " 2027 or later.";
+                        "PV Solve requires " + host + " " + InstallerCore.MinSupportedYear + " or later.";
                     if (oldInstalls.Count > 0)
                     {
                         reason += "\nFound " + host + " " + string.Join(", ", oldInstalls) + ", which this version of PV Solve does not support.";
