@@ -285,7 +285,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 		try
 		{
 			using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-			using var key = baseKey.CreateSubKey(@"SOFTWARE\PV Solve\" + Flavor);
+			using var key = baseKey.CreateSubKey(RegistryKeyRoot + @"\" + Flavor);
 			key.SetValue("Version", DisplayVersion);
 			key.SetValue("InstallLocation", TargetDir);
 			key.SetValue("InstallScope", "AllUsers");
@@ -302,7 +302,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 		try
 		{
 			using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-			baseKey.DeleteSubKeyTree(@"SOFTWARE\PV Solve\" + Flavor, throwOnMissingSubKey: false);
+			baseKey.DeleteSubKeyTree(RegistryKeyRoot + @"\" + Flavor, throwOnMissingSubKey: false);
 			// drop the product key too once the last flavor is gone
 			using var productKey = baseKey.OpenSubKey(RegistryKeyRoot, writable: true);
 			// The product key is removed only when no flavor subkey or value is left; the handle
@@ -313,7 +313,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 				baseKey.DeleteSubKey(RegistryKeyRoot, throwOnMissingSubKey: false);
 			}
 			// Logged even when the key did not exist, since a missing subkey is not an error.
-			_log($@"Removed HKLM\SOFTWARE\PV Solve\{Flavor}");
+			_log($@"Removed HKLM\{RegistryKeyRoot}\{Flavor}");
 		}
 		catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
 		{
