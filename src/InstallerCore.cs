@@ -395,7 +395,7 @@ internal sealed class InstallerCore(InstallScope scope, Action<string>? log, Act
 			var manifest = Path.Combine(bundleDir, ManifestFileName);
 			var disabled = Path.Combine(bundleDir, DisabledManifestFileName);
 			// A bundle without a manifest is already not loadable and counts as success.
-			if (!File.Exists(manifest)) { error = null; return true; } // already not loadable
+			if (!File.Exists(manifest)) { error = null; return true; }
 			// File.Move without overwrite throws if the target exists, so a manifest disabled
 			// earlier is deleted first.
 			if (File.Exists(disabled)) File.Delete(disabled);
